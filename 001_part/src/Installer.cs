@@ -159,9 +159,9 @@ internal static class Inst
     /// </summary>
     static void ExtractPayload(string dir, Action<int, string> report)
     {
-        // The trailing backslash keeps a sibling such as C:\Wheel2 from passing the containment
+        // The trailing separator keeps a sibling such as C:\Wheel2 from passing the containment
         // check for C:\Wheel.
-        string dirPrefix = dir.TrimEnd('\\') + "\\";
+        string dirPrefix = dir.TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream(PayloadRes);
         if (s == null) throw new Exception("安装包损坏：找不到内嵌文件。");
         using (s)
