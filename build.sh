@@ -28,8 +28,10 @@ if [ "$1" = "test" ]; then
         export DISPLAY=:97
         sleep 1
     fi
-    export MONO_IOMAP=all
     runner=$(ls ~/.nuget/packages/xunit.runner.console/*/tools/net48/xunit.console.exe | tail -1)
+    # The tests keep their profile, game folder and registry in a fresh home of their own.
+    export MONO_IOMAP=all HOME=$(mktemp -d)
+    export MONO_REGISTRY_PATH=$HOME/machine-registry
     set +e
     mono "$runner" tests/bin/Release/net48/Tests.dll -parallel none -noshadow | tee build/test.log
     rc=${PIPESTATUS[0]}
