@@ -237,16 +237,29 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void Installing_the_driver_turns_the_vjoy_chips_green()
+    public void Installing_then_uninstalling_the_driver_turns_the_vjoy_chips_green_and_back()
     {
         MainForm f = Open();
         try {
             Ui.Run(() => {
-                Assert.Equal("安装驱动", Ui.Get<FlatBtn>(f, "_btnDrv").Text);
-                Ui.Call(f, "InstallDrivers");
+                FlatBtn drv = Ui.Get<FlatBtn>(f, "_btnDrv");
+                Assert.Equal("安装驱动", drv.Text);
+                Ui.Click(drv);
                 Assert.True(Ui.Pump(() => !Ui.Get<bool>(f, "_drvBusy"), 40000), Ui.Log(f));
                 Assert.True(Ui.Get<bool>(f, "_drvVjoy") && Ui.Get<bool>(f, "_drvVjoyDrv"), Ui.Log(f));
-                Assert.Equal("卸载驱动", Ui.Get<FlatBtn>(f, "_btnDrv").Text);
+                Assert.Equal("卸载驱动", drv.Text);
+
+                // The confirm box is modal: a timer answers it 是, as the user would.
+                Timer yes = new Timer { Interval = 150 };
+                yes.Tick += (s, e) => {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().Where(b => b != f).ToList()) box.DialogResult = DialogResult.Yes;
+                };
+                yes.Start();
+                Ui.Click(drv);
+                yes.Stop();
+                Assert.True(Ui.Pump(() => Ui.Log(f).Contains("[驱动] vJoy 已卸载"), 40000), Ui.Log(f));
+                Assert.False(Ui.Get<bool>(f, "_drvVjoy"));
+                Assert.Equal("安装驱动", drv.Text);
             });
         } finally {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\vJoy", false);
