@@ -20,7 +20,9 @@ public class LauncherTests : IDisposable
         // The update stand-in offers 3.8.0; marking it skipped keeps the start-up check from asking.
         File.WriteAllText(Path.Combine(Ui.Dir, "launcher_update_skip.txt"), "3.8.0");
         Vendor = Ui.Python("\"" + Path.Combine(Ui.Dir, "vendor.py") + "\" --port 8790 --version 3.8.0");
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Vendor.Kill(); } catch { } };
+        EventHandler stop = (s, e) => { try { Vendor.Kill(); } catch { } };
+        AppDomain.CurrentDomain.ProcessExit += stop;
+        AppDomain.CurrentDomain.DomainUnload += stop;    // the runner unloads the tests' own domain
         Ui.WaitHttp("http://127.0.0.1:8790/");
     }
 
