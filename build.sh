@@ -12,6 +12,7 @@ cp 002_Ets2Wheel/bin/Release/net48/ETS2手机方向盘.exe 002_Ets2Wheel/bin/Rel
 mcs -nologo -out:$app/python/python.exe stubs/python/python.cs
 mcs -nologo -out:$app/tools/adb/adb.exe stubs/tools/adb/adb.cs
 mcs -nologo -out:$app/tools/drivers/vJoySetup.exe stubs/tools/drivers/vJoySetup.cs
+mcs -nologo -out:$app/tools/drivers/ViGEmBusSetup.exe stubs/tools/drivers/ViGEmBusSetup.cs
 cp stubs/tools/adb/devices.txt $app/tools/adb/
 cp stubs/server/main.py $app/server/
 cp stubs/update-url.txt stubs/license-url.txt $app/

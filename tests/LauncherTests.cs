@@ -239,7 +239,7 @@ public class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void Installing_then_uninstalling_the_driver_turns_the_vjoy_chips_green_and_back()
+    public void Installing_then_uninstalling_the_driver_turns_both_chips_green_and_the_vjoy_ones_back()
     {
         MainForm f = Open();
         try {
@@ -249,6 +249,8 @@ public class LauncherTests : IDisposable
                 Ui.Click(drv);
                 Assert.True(Ui.Pump(() => !Ui.Get<bool>(f, "_drvBusy"), 40000), Ui.Log(f));
                 Assert.True(Ui.Get<bool>(f, "_drvVjoy") && Ui.Get<bool>(f, "_drvVjoyDrv"), Ui.Log(f));
+                Assert.True(Ui.Pump(() => Ui.Log(f).Contains("[驱动] ViGEmBus 已就绪")), Ui.Log(f));
+                Assert.True(Ui.Get<bool>(f, "_drvVigem"));
                 Assert.Equal("卸载驱动", drv.Text);
 
                 // The confirm box is modal: a timer answers it 是, as the user would.
@@ -261,11 +263,13 @@ public class LauncherTests : IDisposable
                 yes.Stop();
                 Assert.True(Ui.Pump(() => Ui.Log(f).Contains("[驱动] vJoy 已卸载"), 40000), Ui.Log(f));
                 Assert.False(Ui.Get<bool>(f, "_drvVjoy"));
+                Assert.True(Ui.Get<bool>(f, "_drvVigem"));
                 Assert.Equal("安装驱动", drv.Text);
             });
         } finally {
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\vJoy", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\vjoy", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\ViGEmBus", false);
         }
     }
 

@@ -182,12 +182,19 @@ class Handler(BaseHTTPRequestHandler):
         self.route("POST")
 
 
+class Server(ThreadingHTTPServer):
+    def handle_error(self, request, client_address):
+        # A client that stopped waiting (the launcher's polls time out) has gone: nothing to report.
+        if not isinstance(sys.exc_info()[1], ConnectionError):
+            super().handle_error(request, client_address)
+
+
 def main():
     ap = argparse.ArgumentParser()
     ap.add_argument("--host", default="0.0.0.0")
     ap.add_argument("--port", type=int, default=8765)
     a = ap.parse_args()
-    srv = ThreadingHTTPServer((a.host, a.port), Handler)
+    srv = Server((a.host, a.port), Handler)
     print("[服务] v%s 监听 %s:%d，配对码 %s" % (VERSION, a.host, a.port, state["code"]), flush=True)
     srv.serve_forever()
 
