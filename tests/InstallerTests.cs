@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 public class InstallerTests
@@ -37,6 +39,32 @@ public class InstallerTests
         for (int i = 0; i < 100 && Directory.Exists(dir); i++) Thread.Sleep(100);
         Assert.False(Directory.Exists(dir));
         Assert.False(Directory.Exists(Key));
+    }
+
+    [Fact]
+    public void Closing_the_setup_window_while_it_installs_waits_for_the_install_to_finish()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "ets2wheel-inst-" + Guid.NewGuid().ToString("N"));
+        try {
+            Ui.Run(() => {
+                using (SetupForm f = new SetupForm(dir)) {
+                    f.Show();
+                    Ui.Get<CheckBox>(f, "_start").Checked = false;
+                    Button ok = Ui.Get<Button>(f, "_ok");
+                    Ui.Click(ok);
+                    f.Close();
+                    Assert.True(f.Visible);
+                    Assert.True(Ui.Pump(() => ok.Text == "完成"), Ui.Get<Label>(f, "_stat").Text);
+                    Ui.Click(ok);
+                    Assert.False(f.Visible);
+                }
+            });
+            Assert.True(File.Exists(Path.Combine(dir, "卸载.exe")));
+            Assert.Contains(dir, File.ReadAllText(Path.Combine(Key, "values.xml")));
+        } finally {
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\ETS2Wheel", false);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
     }
 
     [Fact]

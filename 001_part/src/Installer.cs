@@ -479,6 +479,13 @@ internal class SetupForm : Form
         else { b.BackColor = Color.FromArgb(26, 26, 29); b.ForeColor = Color.FromArgb(198, 198, 206); b.FlatAppearance.BorderColor = Color.FromArgb(48, 48, 54); }
     }
 
+    // The close box is ignored while the background install runs, so it is not cut off halfway.
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        if (_busy) e.Cancel = true;
+        base.OnFormClosing(e);
+    }
+
     void OnInstall(object sender, EventArgs e)
     {
         if (_busy) return;
@@ -538,6 +545,7 @@ internal class SetupForm : Form
                 {
                     try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ETS2 手机方向盘.lnk")); } catch { }
                 }
+                _busy = false;
                 _stat.Text = "安装完成，位置：" + target;
                 _ok.Text = "完成";
                 _ok.Enabled = true;
