@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Windows.Forms;
 using Ets2Wheel;
 using Microsoft.Win32;
@@ -92,6 +93,15 @@ public class LauncherTests : IDisposable
     {
         MainForm f = Open();
         Ui.Run(() => {
+            // Dragging the top edge up by 50 keeps the bottom where it was and grows the window.
+            f.Bounds = new Rectangle(100, 200, 1120, 780);
+            Cursor.Position = new Point(600, 400);
+            Ui.CallAs(typeof(Control), f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0));
+            Cursor.Position = new Point(600, 350);
+            Ui.CallAs(typeof(Control), f, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0));
+            Ui.CallAs(typeof(Control), f, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0));
+            Assert.Equal(new Rectangle(100, 150, 1192, 830), f.Bounds);
+
             f.ClientSize = new Size(1400, 975);
             Ui.Pump(() => false, 200);
             FlatBtn start = Ui.Get<FlatBtn>(f, "_btnStart");
@@ -128,7 +138,16 @@ public class LauncherTests : IDisposable
     {
         MainForm f = Open();
         Ui.Run(() => {
+            // With the shown port taken, the service moves to another one and the address follows, on the window's thread.
+            TcpListener busy = new TcpListener(IPAddress.Any, Ui.Get<int>(f, "Port"));
+            busy.Start();
+            TextBox addr = Ui.Get<TextBox>(f, "_addrPrimary");
+            bool offThread = false;
+            addr.TextChanged += (s, e) => offThread |= addr.InvokeRequired;
             StartService(f);
+            busy.Stop();
+            Assert.EndsWith(":" + Ui.Get<int>(f, "Port"), addr.Text);
+            Assert.False(offThread);
             Assert.Contains("[服务] v3.7.0 监听 0.0.0.0:", Ui.Log(f));
             Assert.Contains("已连接", Join(f, "aaa", "Pixel"));
             Assert.Contains("配对码不对", Ui.Post("http://127.0.0.1:" + Ui.Get<int>(f, "Port") + "/join", "code=x&cid=zzz"));

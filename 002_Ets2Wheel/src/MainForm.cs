@@ -286,7 +286,7 @@ namespace Ets2Wheel
             int w = _dragSize.Width;
             if (left) w = _dragSize.Width - dx;
             else if (right) w = _dragSize.Width + dx;
-            else if (top || _edge == 4) w = _dragSize.Width + (int)Math.Round(dy / ratio);
+            else if (top || _edge == 4) w = _dragSize.Width + (int)Math.Round((top ? -dy : dy) / ratio);
             int maxW = Math.Max(600, Screen.FromPoint(cur).WorkingArea.Width - 40);
             int minW = 800;
             if (w < minW) w = minW;
@@ -398,7 +398,7 @@ namespace Ets2Wheel
                 string feed = UpdateFeed();
                 try {
                     string body = "";
-                    try { body = HttpGetUrl(feed, 12000); }
+                    try { body = HttpGetUrl(feed, 12000); _backupUsed = false; }
                     catch (Exception primaryEx) {
                         try {
                             body = HttpGetUrl(BackupFeed, 12000);
@@ -748,11 +748,11 @@ namespace Ets2Wheel
             List<string> list = new List<string>();
             try {
                 // UDP connect 不发包，只是让系统选出默认出口网卡的地址
-                Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                s.Connect("8.8.8.8", 80);
-                IPEndPoint ep = (IPEndPoint)s.LocalEndPoint;
-                list.Add(ep.Address.ToString());
-                s.Close();
+                using (Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+                    s.Connect("8.8.8.8", 80);
+                    IPEndPoint ep = (IPEndPoint)s.LocalEndPoint;
+                    list.Add(ep.Address.ToString());
+                }
             } catch { }
             try {
                 foreach (IPAddress a in Dns.GetHostAddresses(Dns.GetHostName())) {
@@ -1229,7 +1229,7 @@ namespace Ets2Wheel
                             string line = (raw ?? "").Trim();
                             if (line.Length == 0 || line.IndexOf("清理开始") >= 0) continue;
                             // 去掉脚本写的 [HH:mm:ss] 时间戳
-                            if (line.Length > 11 && line[0] == '[' && line[10] == ']') line = line.Substring(11).Trim();
+                            if (line.Length > 10 && line[0] == '[' && line[9] == ']') line = line.Substring(10).Trim();
                             if (line.Length != 0) Log("[重置] " + line);
                         }
                         _drvBusy = false;
@@ -1397,7 +1397,7 @@ namespace Ets2Wheel
                         }
                         MessageBox.Show(vjLine + "\n" + vgLine
                             + (vgNew ? "\n\nViGEmBus 有新版本，但它只是兜底方案，不影响方向盘的输出，可以先不动。" : "")
-                            + "\n\n驱动都是最新版本，不用动。",
+                            + (vjNew ? "\n\nvJoy 有新版本，但这次没拿到下载地址，过会儿再查一次。" : "\n\n驱动都是最新版本，不用动。"),
                             "检查驱动更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     }));
                 } catch { }
@@ -1479,6 +1479,7 @@ namespace Ets2Wheel
         }
 
         private void UpdateAddr() {
+            if (InvokeRequired) { BeginInvoke(new MethodInvoker(UpdateAddr)); return; }
             if (_mode == "wlan") {
                 List<string> ips = LocalIps();
                 _addrPrimary.Text = ips.Count > 0 ? "http://" + ips[0] + ":" + Port : "没找到局域网地址";
@@ -1670,6 +1671,7 @@ namespace Ets2Wheel
             try { psi.EnvironmentVariables["PYTHONIOENCODING"] = "utf-8"; } catch { }
             try { psi.EnvironmentVariables["PYTHONUTF8"] = "1"; } catch { }
             try {
+                if (_proc != null) _proc.Dispose();
                 _proc = new Process();
                 _proc.StartInfo = psi;
                 _proc.OutputDataReceived += (s, e) => { if (e.Data != null) EnqueueLog(e.Data, false); };
@@ -1733,6 +1735,7 @@ namespace Ets2Wheel
             if (!_running || _stopping) return;
             _running = false;
             _state = "error";
+            _pairCode = "";
             _padName = "";
             _adapterTip = "";
             _adapterSeen = false;
@@ -1772,6 +1775,7 @@ namespace Ets2Wheel
             if (!WaitPortFree(Port, 1200) && KillOurLeftovers() > 0) WaitPortFree(Port, 2000);
             _running = false;
             _state = "off";
+            _pairCode = "";
             _padName = "";
             _adapterTip = "";
             _adapterSeen = false;
