@@ -95,11 +95,12 @@ public class LauncherTests : IDisposable
         Ui.Run(() => {
             // Dragging the top edge up by 50 keeps the bottom where it was and grows the window.
             f.Bounds = new Rectangle(100, 200, 1120, 780);
+            MouseEventArgs topEdge = new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0);
             Cursor.Position = new Point(600, 400);
-            Ui.CallAs(typeof(Control), f, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0));
+            Ui.CallAs(typeof(Control), f, "OnMouseDown", topEdge);
             Cursor.Position = new Point(600, 350);
-            Ui.CallAs(typeof(Control), f, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0));
-            Ui.CallAs(typeof(Control), f, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, 500, 2, 0));
+            Ui.CallAs(typeof(Control), f, "OnMouseMove", topEdge);
+            Ui.CallAs(typeof(Control), f, "OnMouseUp", topEdge);
             Assert.Equal(new Rectangle(100, 150, 1192, 830), f.Bounds);
 
             f.ClientSize = new Size(1400, 975);
