@@ -3,12 +3,12 @@
 # the installer that embeds it as payload.zip. `./build.sh test` then runs the tests.
 set -e
 cd "$(dirname "$0")"
-dotnet build 002_Ets2Wheel/Ets2Wheel.csproj -c Release -nologo -v q
+dotnet build Ets2Wheel/Ets2Wheel.csproj -c Release -nologo -v q
 
 app=build/stage/app
 rm -rf build/stage
 mkdir -p $app/python $app/server $app/tools/adb $app/tools/drivers
-cp 002_Ets2Wheel/bin/Release/net48/ETS2手机方向盘.exe 002_Ets2Wheel/bin/Release/net48/ETS2手机方向盘.exe.config $app/
+cp Ets2Wheel/bin/Release/net48/ETS2手机方向盘.exe Ets2Wheel/bin/Release/net48/ETS2手机方向盘.exe.config $app/
 mcs -nologo -out:$app/python/python.exe stubs/python/python.cs
 mcs -nologo -out:$app/tools/adb/adb.exe stubs/tools/adb/adb.cs
 mcs -nologo -out:$app/tools/drivers/vJoySetup.exe stubs/tools/drivers/vJoySetup.cs
@@ -17,8 +17,8 @@ cp stubs/tools/adb/devices.txt $app/tools/adb/
 cp stubs/server/main.py $app/server/
 cp stubs/update-url.txt stubs/license-url.txt $app/
 
-dotnet build 001_part/Installer.csproj -c Release -nologo -v q
-echo "built: build/stage/app (launcher app folder), 001_part/bin/Release/net48/安装器.exe"
+dotnet build Installer/Installer.csproj -c Release -nologo -v q
+echo "built: build/stage/app (launcher app folder), Installer/bin/Release/net48/安装器.exe"
 
 if [ "$1" = "test" ]; then
     dotnet build tests/Tests.csproj -c Release -nologo -v q
