@@ -14,8 +14,6 @@ using System.IO.Compression;
 using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -36,7 +34,7 @@ internal static class Inst
     const string Ver = "3.7.0";
     const string UninstKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\ETS2Wheel";
     const string PayloadRes = "payload.zip";
-    const string MainExe = "ETS2手机方向盘.exe";
+    internal const string MainExe = "ETS2手机方向盘.exe";
 
     // 默认装在当前用户自己的目录下，不用管理员权限
     static string DefaultDir
@@ -91,7 +89,7 @@ internal static class Inst
             string err;
             try
             {
-                bool ok = DoInstall(dir, true, out err, null);
+                bool ok = DoInstall(dir, true, out err);
                 if (!ok) { Console.Error.WriteLine(err); Environment.Exit(2); }
                 Environment.Exit(0);
             }
@@ -369,8 +367,7 @@ internal static class Inst
                     // are deleted or overwritten.
                     p.Kill(); p.WaitForExit(3000); continue;
                 }
-                if (p.ProcessName.Equals("python", StringComparison.OrdinalIgnoreCase)
-                    || p.ProcessName.StartsWith("python", StringComparison.OrdinalIgnoreCase))
+                if (p.ProcessName.StartsWith("python", StringComparison.OrdinalIgnoreCase))
                 {
                     string path = null;
                     // MainModule can throw, for example for a process of another bitness or
@@ -389,8 +386,7 @@ internal static class Inst
 internal class SetupForm : Form
 {
     /// <summary>
-    /// Dark palette shared by the form, the text box and the labels; StyleButton repeats the same
-    /// values inline.
+    /// Dark palette shared by the form, the text box, the labels and StyleButton.
     /// </summary>
     static readonly Color Bg = Color.FromArgb(11, 11, 13);
     static readonly Color Panel = Color.FromArgb(22, 22, 25);
@@ -410,7 +406,7 @@ internal class SetupForm : Form
 
     public SetupForm(string dir)
     {
-        Text = "安装 ETS2 手机方向盘 v" + "3.5.1";
+        Text = "安装 ETS2 手机方向盘 v3.5.1";
         FormBorderStyle = FormBorderStyle.FixedSingle;
         MaximizeBox = false;
         StartPosition = FormStartPosition.CenterScreen;
@@ -439,7 +435,7 @@ internal class SetupForm : Form
         {
             using (var fb = new FolderBrowserDialog { Description = "选择安装位置" })
             {
-                if (System.IO.Directory.Exists(_path.Text)) fb.SelectedPath = _path.Text;
+                if (Directory.Exists(_path.Text)) fb.SelectedPath = _path.Text;
                 if (fb.ShowDialog(this) == DialogResult.OK) _path.Text = fb.SelectedPath;
             }
         };
@@ -475,8 +471,8 @@ internal class SetupForm : Form
         b.FlatStyle = FlatStyle.Flat;
         b.FlatAppearance.BorderSize = 1;
         b.UseVisualStyleBackColor = false;
-        if (primary) { b.BackColor = Color.FromArgb(232, 184, 120); b.ForeColor = Color.FromArgb(26, 18, 8); b.FlatAppearance.BorderColor = Color.FromArgb(232, 184, 120); }
-        else { b.BackColor = Color.FromArgb(26, 26, 29); b.ForeColor = Color.FromArgb(198, 198, 206); b.FlatAppearance.BorderColor = Color.FromArgb(48, 48, 54); }
+        if (primary) { b.BackColor = Accent; b.ForeColor = Color.FromArgb(26, 18, 8); b.FlatAppearance.BorderColor = Accent; }
+        else { b.BackColor = Color.FromArgb(26, 26, 29); b.ForeColor = Fg; b.FlatAppearance.BorderColor = Color.FromArgb(48, 48, 54); }
     }
 
     // The close box is ignored while the background install runs, so it is not cut off halfway.
@@ -499,7 +495,7 @@ internal class SetupForm : Form
         // to No.
         if (Directory.Exists(dir) && Directory.GetFileSystemEntries(dir).Length > 0)
         {
-            string f = Path.Combine(dir, "ETS2手机方向盘.exe");
+            string f = Path.Combine(dir, Inst.MainExe);
             string msg;
             if (File.Exists(f))
                 msg = "这个目录里已经有一份安装，继续会直接覆盖（新版。老版的设置文件会保留）。\r\n\r\n继续安装吗？";
@@ -512,7 +508,6 @@ internal class SetupForm : Form
         _ok.Enabled = false; _cancel.Enabled = false; _path.Enabled = false;
         foreach (Control c in Controls) if (c is TextBox || c is CheckBox) c.Enabled = false;
 
-        string target = dir;
         // The worker first ends any running processes from the target folder so locked files can
         // be overwritten. Progress goes back to the UI thread through BeginInvoke, because
         // controls can only be touched on the thread that created them. IsBackground keeps this
@@ -520,8 +515,8 @@ internal class SetupForm : Form
         new Thread(delegate ()
         {
             string err;
-            Inst.KillRunningPublic(target);
-            bool ok = Inst.DoInstall(target, false, out err, delegate (int p, string s)
+            Inst.KillRunningPublic(dir);
+            bool ok = Inst.DoInstall(dir, false, out err, delegate (int p, string s)
             {
                 BeginInvoke(new Action(delegate
                 {
@@ -546,7 +541,7 @@ internal class SetupForm : Form
                     try { File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ETS2 手机方向盘.lnk")); } catch { }
                 }
                 _busy = false;
-                _stat.Text = "安装完成，位置：" + target;
+                _stat.Text = "安装完成，位置：" + dir;
                 _ok.Text = "完成";
                 _ok.Enabled = true;
                 // OnInstall is removed so the same button now acts as Finish. The new handler
@@ -557,7 +552,7 @@ internal class SetupForm : Form
                 {
                     if (_start.Checked)
                     {
-                        try { var psi = new ProcessStartInfo(Path.Combine(target, "ETS2手机方向盘.exe")); psi.WorkingDirectory = target; psi.UseShellExecute = true; Process.Start(psi); }
+                        try { var psi = new ProcessStartInfo(Path.Combine(dir, Inst.MainExe)); psi.WorkingDirectory = dir; psi.UseShellExecute = true; Process.Start(psi); }
                         catch { }
                     }
                     Close();
