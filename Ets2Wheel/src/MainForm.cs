@@ -110,7 +110,7 @@ namespace Ets2Wheel
         private readonly HashSet<string> _prompted = new HashSet<string>();
 
         // ===== 缩放与改窗体大小 =====
-        private float _s = 1f;
+        private float _scale = 1f;
         private Dictionary<Control, Rectangle> _baseRect;
         private Dictionary<Control, float> _baseFont;
         private int _edge;
@@ -187,7 +187,7 @@ namespace Ets2Wheel
                     return;
                 }
                 // 顶部区域按住拖动窗口
-                if (e.Y < 46f * _s && e.X < ClientSize.Width - 80f * _s) {
+                if (e.Y < 46f * _scale && e.X < ClientSize.Width - 80f * _scale) {
                     ReleaseCapture();
                     SendMessage(Handle, 0xA1, 2, 0);
                 }
@@ -225,7 +225,7 @@ namespace Ets2Wheel
             if (_baseRect == null) return;
             if (s < 0.6f) s = 0.6f;
             if (s > 2.6f) s = 2.6f;
-            _s = s;
+            _scale = s;
             SuspendLayout();
             foreach (Control c in this.Controls) {
                 Rectangle b = _baseRect[c];
@@ -244,7 +244,7 @@ namespace Ets2Wheel
 
         // 0 = 不在边上；1 左 2 右 3 上 4 下；5 左上 6 右上 7 左下 8 右下
         private int HitEdge(Point p) {
-            int band = Math.Max(6, (int)Math.Round(8f * _s));
+            int band = Math.Max(6, (int)Math.Round(8f * _scale));
             bool left = p.X <= band;
             bool right = p.X >= ClientSize.Width - band;
             bool top = p.Y <= band;
@@ -492,13 +492,13 @@ namespace Ets2Wheel
             _cardWlan = new ModeCard("wlan", "同一 Wi-Fi", "手机连同一个路由器就能用，\n不用插线，延迟略高");
             _cardWlan.Location = new Point(34, 88);
             _cardWlan.Size = new Size(LeftW, 104);
-            _cardWlan.Picked += delegate { Pick("wlan"); };
+            _cardWlan.Picked += delegate { PickMode("wlan"); };
             this.Controls.Add(_cardWlan);
 
             _cardUsb = new ModeCard("usb", "USB 有线", "数据线 + adb 端口映射，\n延迟最低，也不会和别人抢");
             _cardUsb.Location = new Point(34, 202);
             _cardUsb.Size = new Size(LeftW, 104);
-            _cardUsb.Picked += delegate { Pick("usb"); };
+            _cardUsb.Picked += delegate { PickMode("usb"); };
             this.Controls.Add(_cardUsb);
 
             // ---- 手机要打开的地址 ----
@@ -593,7 +593,7 @@ namespace Ets2Wheel
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
             g.Clear(Theme.Background);
-            g.ScaleTransform(_s, _s);
+            g.ScaleTransform(_scale, _scale);
 
             // ---- 标题 + 版本号 ----
             Theme.Draw(g, "ETS2 手机方向盘", Theme.UiBoldFont(20f), Theme.Text, 32f, 14f);
@@ -1450,7 +1450,7 @@ namespace Ets2Wheel
             } catch { }
         }
 
-        private void Pick(string key) {
+        private void PickMode(string key) {
             if (key == _mode) return;
             bool wasRunning = _running;
             if (wasRunning) StopServer();
@@ -2083,7 +2083,7 @@ namespace Ets2Wheel
         }
 
         private DevHit DeviceHitTest(Point p) {
-            float k = _s <= 0.05f ? 1f : _s;
+            float k = _scale <= 0.05f ? 1f : _scale;
             int x = (int)Math.Round(p.X / k);
             int y = (int)Math.Round(p.Y / k);
             foreach (DevHit h in _devHits) {
