@@ -141,7 +141,7 @@ namespace Ets2Wheel
             Build();
             ApplyMode(false);
             CaptureBase();
-            SizeChanged += (s, e) => { if (_baseRect != null) ApplyScale(ClientSize.Width / 1120f); };
+            SizeChanged += (s, e) => { if (_baseRect != null) ApplyScale(ClientSize.Width / (float)W); };
 
             System.Windows.Forms.Timer logTimer = new System.Windows.Forms.Timer();
             logTimer.Interval = 120;
@@ -277,7 +277,7 @@ namespace Ets2Wheel
         // 拖边改大小，宽高比固定为 1120 × 780
         private void DoResize() {
             Point cur = Cursor.Position;
-            float ratio = 0.6964286f;
+            float ratio = (float)H / W;
             int dx = cur.X - _dragMouse.X;
             int dy = cur.Y - _dragMouse.Y;
             bool left = _edge == 1 || _edge == 5 || _edge == 7;
@@ -378,7 +378,7 @@ namespace Ets2Wheel
                 _btnUpd.TextColor = Color.FromArgb(32, 22, 10); _btnUpd.TextHi = Color.FromArgb(32, 22, 10);
             } else {
                 _btnUpd.Text = "检查更新";
-                _btnUpd.Fill = Theme.Card; _btnUpd.Hover = Color.FromArgb(0x24, 0x2B, 0x34);
+                _btnUpd.Fill = Theme.Card; _btnUpd.Hover = Color.FromArgb(36, 43, 52);
                 _btnUpd.TextColor = Theme.Text; _btnUpd.TextHi = Theme.Accent;
             }
             _btnUpd.Invalidate();
@@ -569,14 +569,14 @@ namespace Ets2Wheel
             this.Controls.Add(_btnDrv);
 
             _btnDrvUpd = new FlatBtn("检查驱动更新", Theme.Card,
-                Color.FromArgb(0x24, 0x2B, 0x34), Theme.Text, Theme.Accent, 9.5f);
+                Color.FromArgb(36, 43, 52), Theme.Text, Theme.Accent, 9.5f);
             _btnDrvUpd.Size = new Size(180, BtnH);
             _btnDrvUpd.Location = new Point(570, BtnY2);
             _btnDrvUpd.Click += delegate { CheckDriverUpdate(); };
             this.Controls.Add(_btnDrvUpd);
 
-            _btnDrvReset = new FlatBtn("重置驱动", Color.FromArgb(0x2C, 0x26, 0x1C),
-                Color.FromArgb(0x40, 0x35, 0x24), Color.FromArgb(0xD8, 0xAC, 0x68), Theme.Accent, 9.5f);
+            _btnDrvReset = new FlatBtn("重置驱动", Color.FromArgb(44, 38, 28),
+                Color.FromArgb(64, 53, 36), Color.FromArgb(216, 172, 104), Theme.Accent, 9.5f);
             _btnDrvReset.Size = new Size(150, BtnH);
             _btnDrvReset.Location = new Point(762, BtnY2);
             _btnDrvReset.Click += delegate { ResetDrivers(); };
@@ -707,7 +707,7 @@ namespace Ets2Wheel
                 for (int k = 0; k < 6; k++) {
                     Rectangle slot = new Rectangle(424 + k * 46, 118, 34, 44);
                     Theme.Fill(g, slot, Color.FromArgb(26, 31, 38), 6);
-                    Theme.Stroke(g, slot, Color.FromArgb(46, 53, 63), 6);
+                    Theme.Stroke(g, slot, Theme.Border, 6);
                 }
                 Theme.Draw(g, _state == "starting" ? "正在生成配对码…" : "启动服务后自动生成", Theme.UiFont(8.5f), Theme.Dim, 426f, 194f);
             }
@@ -829,8 +829,8 @@ namespace Ets2Wheel
                 else if (!vjoy) _btnDrv.Text = "安装驱动";
                 else if (!vjoyDrv) _btnDrv.Text = "修复驱动";
                 else _btnDrv.Text = "卸载驱动";
-                _btnDrv.Fill = notOk ? Color.FromArgb(0x3A, 0x22, 0x22) : Theme.Card;
-                _btnDrv.Hover = notOk ? Color.FromArgb(0x4E, 0x2A, 0x2A) : Color.FromArgb(0x30, 0x1E, 0x1E);
+                _btnDrv.Fill = notOk ? Color.FromArgb(58, 34, 34) : Theme.Card;
+                _btnDrv.Hover = notOk ? Color.FromArgb(78, 42, 42) : Color.FromArgb(48, 30, 30);
                 _btnDrv.TextColor = notOk ? Theme.Red : Theme.Muted;
                 _btnDrv.TextHi = notOk ? Theme.Accent : Theme.Red;
                 _btnDrv.Visible = true;
