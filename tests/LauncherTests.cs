@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -166,27 +167,27 @@ public class LauncherTests : IDisposable
             Ui.Set(f, "_prompting", true);            // the reconnect prompt is a modal box; the panel's buttons answer here
             Join(f, "aaa", "Pixel");
             Join(f, "bbb", "iPhone");
-            Assert.True(Ui.Pump(() => Ui.Get<System.Collections.Generic.List<DevItem>>(f, "_devs").Count == 2));
-            var devs = Ui.Get<System.Collections.Generic.List<DevItem>>(f, "_devs");
+            Assert.True(Ui.Pump(() => Ui.Get<List<DevItem>>(f, "_devs").Count == 2));
+            var devs = Ui.Get<List<DevItem>>(f, "_devs");
             Assert.True(devs[0].IsDriver);
             Assert.False(devs[1].IsDriver);
 
             Ui.Call(f, "DevicePost", "/api/devices/kick?cid=aaa", "");
-            Assert.True(Ui.Pump(() => Ui.Get<System.Collections.Generic.List<DevItem>>(f, "_devs").Count == 1));
-            Assert.True(Ui.Get<System.Collections.Generic.List<DevItem>>(f, "_devs")[0].IsDriver);
+            Assert.True(Ui.Pump(() => Ui.Get<List<DevItem>>(f, "_devs").Count == 1));
+            Assert.True(Ui.Get<List<DevItem>>(f, "_devs")[0].IsDriver);
 
             Assert.Contains("等电脑上同意", Join(f, "aaa", "Pixel"));
-            Assert.True(Ui.Pump(() => Ui.Get<System.Collections.Generic.List<PendItem>>(f, "_pends").Count == 1));
-            PendItem p = Ui.Get<System.Collections.Generic.List<PendItem>>(f, "_pends")[0];
+            Assert.True(Ui.Pump(() => Ui.Get<List<PendItem>>(f, "_pends").Count == 1));
+            PendItem p = Ui.Get<List<PendItem>>(f, "_pends")[0];
             Ui.Call(f, "DoDeviceAction", new DevHit(Rectangle.Empty, "deny", p.Id));
-            Assert.True(Ui.Pump(() => Ui.Get<System.Collections.Generic.List<PendItem>>(f, "_pends").Count == 0));
+            Assert.True(Ui.Pump(() => Ui.Get<List<PendItem>>(f, "_pends").Count == 0));
             Assert.Equal(1, Ui.Get<int>(f, "_kickedCount"));
 
             Join(f, "aaa", "Pixel");
-            Assert.True(Ui.Pump(() => Ui.Get<System.Collections.Generic.List<PendItem>>(f, "_pends").Count == 1));
-            p = Ui.Get<System.Collections.Generic.List<PendItem>>(f, "_pends")[0];
+            Assert.True(Ui.Pump(() => Ui.Get<List<PendItem>>(f, "_pends").Count == 1));
+            p = Ui.Get<List<PendItem>>(f, "_pends")[0];
             Ui.Call(f, "DoDeviceAction", new DevHit(Rectangle.Empty, "allow", p.Id));
-            Assert.True(Ui.Pump(() => Ui.Get<System.Collections.Generic.List<DevItem>>(f, "_devs").Count == 2));
+            Assert.True(Ui.Pump(() => Ui.Get<List<DevItem>>(f, "_devs").Count == 2));
             Assert.True(Ui.Pump(() => Ui.Log(f).Contains("[同意] Pixel 请求重新连接")), Ui.Log(f));
         });
     }
@@ -200,7 +201,7 @@ public class LauncherTests : IDisposable
             Ui.Call(f, "ApplyDevices", "{\"ok\": tru");
             Ui.Call(f, "ApplyDevices", "{\"ok\": false, \"devices\": []}");
             Ui.Call(f, "ApplyDevices", "[1, 2]");
-            var devs = Ui.Get<System.Collections.Generic.List<DevItem>>(f, "_devs");
+            var devs = Ui.Get<List<DevItem>>(f, "_devs");
             Assert.Equal("P", devs.Single().Name);
             Assert.Equal("", devs[0].Kind);
             Assert.Equal(2, Ui.Get<int>(f, "_kickedCount"));

@@ -77,8 +77,7 @@ static class Ui
         ProcessStartInfo psi = new ProcessStartInfo("python3", args);
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = true;
-        Process p = Process.Start(psi);
-        return p;
+        return Process.Start(psi);
     }
 
     public static string Post(string url, string body)
